@@ -92,7 +92,8 @@ public sealed class LauncherTests : IDisposable
             Launcher l = Open(true);
             Assert.Contains("اللعبة محدّثة", Status(l));
             Assert.Equal("ALPHA", File.ReadAllText(local));
-            Click(l, "فحص الملفات");
+            Find(l, "فحص الملفات").PerformClick();
+            WaitFor(delegate { return Find(l, "ابدأ اللعب").Enabled; });
             Assert.Contains("تم التحديث (1 ملف)", Status(l));
             Assert.Equal("alpha", File.ReadAllText(local));
         });
@@ -253,12 +254,6 @@ public sealed class LauncherTests : IDisposable
         l.Show();
         WaitFor(delegate { return update ? Find(l, "ابدأ اللعب").Enabled : Status(l).Length > 0; });
         return l;
-    }
-
-    static void Click(Launcher l, string text)
-    {
-        Find(l, text).PerformClick();
-        WaitFor(delegate { return Find(l, "ابدأ اللعب").Enabled; });
     }
 
     static Button Find(Launcher l, string text)
