@@ -96,6 +96,19 @@ public sealed class LauncherTests : IDisposable
             WaitFor(delegate { return Find(l, "ابدأ اللعب").Enabled; });
             Assert.Contains("تم التحديث (1 ملف)", Status(l));
             Assert.Equal("alpha", File.ReadAllText(local));
+
+            // A hash given in uppercase matches too, in the full check and then in the cache.
+            File.SetLastWriteTimeUtc(local, stamp);
+            byte[] manifest = Encoding.UTF8.GetBytes("{\"files\":[{\"path\":\"game/a.txt\",\"size\":5,\"sha256\":\""
+                + Updater.Sha256(local).ToUpperInvariant() + "\"}]}");
+            File.WriteAllBytes(Path.Combine(_served, "manifest.json"), manifest);
+            File.WriteAllText(Path.Combine(_served, "manifest.json.sig"), UpdateServer.Sign(manifest));
+            Find(l, "فحص الملفات").PerformClick();
+            WaitFor(delegate { return Find(l, "ابدأ اللعب").Enabled; });
+            Assert.Contains("اللعبة محدّثة", Status(l));
+            File.WriteAllText(local, "ALPHA");
+            File.SetLastWriteTimeUtc(local, stamp);
+            Assert.Contains("اللعبة محدّثة", Status(Open(true)));
         });
     }
 
